@@ -2,7 +2,8 @@ using System;
 using System.Text;
 using System.IO;
 using System.Runtime.InteropServices;
-using MapTools.ShapeLib;
+using MapTools;
+using static MapTools.ShapeLib;
 
 
 namespace ShapeRepairToolProject
@@ -322,7 +323,7 @@ namespace ShapeRepairToolProject
             {
                 // The new file takes the header shape type, which is also the type every copied
                 // shape is forced to below.
-                hShpNew = ShapeLib.SHPCreate( _shpSaveFileName, _shapeType );
+                hShpNew = ShapeLib.SHPCreate( _shpSaveFileName, this._shapeType );
 
                 // A zero handle is reported as a file that can't be overwritten, and no log close
                 // or cleanup happens before the throw.
