@@ -325,12 +325,13 @@ namespace ShapeRepairToolProject
                 // shape is forced to below.
                 hShpNew = ShapeLib.SHPCreate( _shpSaveFileName, this._shapeType );
 
-                // A zero handle is reported as a file that can't be overwritten, and no log close
-                // or cleanup happens before the throw.
+                // A zero handle is reported as a file that can't be overwritten; the source is
+                // closed, but the log is left for the next OpenLogFile to close.
                 if ( hShpNew == IntPtr.Zero )
                 {
                     errorCount++;
                     WriteLog( "Shapefile " + _shpSaveFileName + " exists and can't be overwritten" );
+                    ShapeLib.SHPClose( hShp );
                     throw new Exception( "Shapefile " + _shpSaveFileName + " exists and can't be overwritten" );
                 }
 
@@ -395,6 +396,8 @@ namespace ShapeRepairToolProject
                             errorCount++;
                             string str = "Error writing shape, new entity number does not match current shape number";
                             WriteLog( str );
+                            ShapeLib.SHPClose( hShp );
+                            ShapeLib.SHPClose( hShpNew );
                             throw new Exception( str );
                         }
                     }
@@ -634,6 +637,7 @@ namespace ShapeRepairToolProject
                 {
                     string str = "Error cloning DBF file to " + newDbfFileName;
                     WriteLog( str );
+                    ShapeLib.DBFClose( hDbf );
                     throw new Exception( str );
                 }
             }

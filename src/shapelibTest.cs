@@ -23,7 +23,7 @@ namespace ShapeRepairToolProject
             ShapeLib.ShapeType outSHPType = ShapeLib.ShapeType.NullShape;
             int numShapes = 0;
 
-            ptrInHandle = ShapeLib.SHPOpen(shpFileName, "rb+");
+            ptrInHandle = ShapeLib.SHPOpen(shpFileName, "rb");
 
             if (ptrInHandle == System.IntPtr.Zero)
             {
@@ -37,6 +37,7 @@ namespace ShapeRepairToolProject
             ptrOutHandle = ShapeLib.SHPCreate(newShapeFile, SHPType);
             if (ptrOutHandle == System.IntPtr.Zero)
             {
+                ShapeLib.SHPClose(ptrInHandle);
                 throw (new Exception("Unable to open: " + newShapeFile));
             }
 
@@ -87,6 +88,7 @@ namespace ShapeRepairToolProject
             if (dbfOutHandle.Equals(IntPtr.Zero))
             {
                 string strError = "Error cloning DBF file to " + newdbfFileName;
+                ShapeLib.DBFClose(dbfInHandle);
                 throw new Exception(strError);
             }
             
