@@ -323,7 +323,7 @@ namespace ShapeRepairToolProject
             {
                 // The new file takes the header shape type, which is also the type every copied
                 // shape is forced to below.
-                hShpNew = ShapeLib.SHPCreate( _shpSaveFileName, this._shapeType );
+                hShpNew = ShapeLib.SHPCreate( _shpSaveFileName, _shapeType );
 
                 // A zero handle is reported as a file that can't be overwritten; the source is
                 // closed, but the log is left for the next OpenLogFile to close.
@@ -335,12 +335,12 @@ namespace ShapeRepairToolProject
                     throw new Exception( "Shapefile " + _shpSaveFileName + " exists and can't be overwritten" );
                 }
 
-                double[] _minBounds = new double[2];
-                double[] _maxBounds = new double[2];
-                int nEntities = 0;
-                ShapeType _shapeType = ShapeType.NullShape;
+                double[] newMinBounds = new double[2];
+                double[] newMaxBounds = new double[2];
+                int newEntities = 0;
+                ShapeType newShapeType = ShapeType.NullShape;
 
-                ShapeLib.SHPGetInfo( hShpNew, ref nEntities, ref _shapeType, _minBounds, _maxBounds );
+                ShapeLib.SHPGetInfo( hShpNew, ref newEntities, ref newShapeType, newMinBounds, newMaxBounds );
             }
 
             // For example 100 entities give a range of 0 to 99, matching the iEnt values reported
@@ -464,14 +464,14 @@ namespace ShapeRepairToolProject
 /*                                                                      */
 /*      Remove the FT portion at the start of each field type           */
 /************************************************************************/
-        string StripFieldType( string fieldName )
+        string StripFieldType( string fieldTypeName )
         {
             // Drops the leading two characters of the enum name, so "FTString" becomes "String";
             // names of two characters or fewer are returned unchanged.
-            if ( fieldName.Length > 2 )
-                return fieldName.Remove( 0, 2 );
+            if ( fieldTypeName.Length > 2 )
+                return fieldTypeName.Remove( 0, 2 );
             else
-                return fieldName;
+                return fieldTypeName;
         }
 
 
