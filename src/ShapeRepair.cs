@@ -674,24 +674,20 @@ namespace ShapeRepairToolProject
                             // stored values.
                             if ( ShapeLib.DBFIsAttributeNULL( hDbf, iRecord, iField ) == 0 )
                             {
-                                string pszStrField = ShapeLib.DBFReadStringAttribute( hDbf, iRecord, iField );
-                                oVal = (string) pszStrField;
+                                oVal = ShapeLib.DBFReadStringAttribute( hDbf, iRecord, iField );
                             }
                             break;
 
                         case DBFFieldType.FTInteger :
-                            int nIntField = ShapeLib.DBFReadIntegerAttribute( hDbf, iRecord, iField );
-                            oVal = (int) nIntField;
+                            oVal = ShapeLib.DBFReadIntegerAttribute( hDbf, iRecord, iField );
                             break;
 
                         case DBFFieldType.FTDouble :
-                            double dfDoubleField = ShapeLib.DBFReadDoubleAttribute( hDbf, iRecord, iField );
-                            oVal = (double) dfDoubleField;
+                            oVal = ShapeLib.DBFReadDoubleAttribute( hDbf, iRecord, iField );
                             break;
 
                         case DBFFieldType.FTLogical :
-                            bool logField = ShapeLib.DBFReadLogicalAttribute( hDbf, iRecord, iField );
-                            oVal = (bool) logField;
+                            oVal = ShapeLib.DBFReadLogicalAttribute( hDbf, iRecord, iField );
                             break;
                         default :
                             break;
