@@ -735,8 +735,8 @@ namespace ShapeRepairToolProject
 
 
 
-}
 #endregion
+}
 
 
 
