@@ -551,8 +551,19 @@ namespace ShapeRepairToolProject
 
 
             // With headerOnly only the field list is read, which is how GetInfo uses it.
+            // The source table is closed here, where it was opened, when reading the records fails.
             if ( !headerOnly )
-                ReadDbfRecords( hDbf, WriteNewDbfFile );
+            {
+                try
+                {
+                    ReadDbfRecords( hDbf, WriteNewDbfFile );
+                }
+                catch ( Exception )
+                {
+                    ShapeLib.DBFClose( hDbf );
+                    throw;
+                }
+            }
 
         // Write to the log file
             if ( !WriteNewDbfFile )
@@ -637,7 +648,6 @@ namespace ShapeRepairToolProject
                 {
                     string str = "Error cloning DBF file to " + newDbfFileName;
                     WriteLog( str );
-                    ShapeLib.DBFClose( hDbf );
                     throw new Exception( str );
                 }
             }
